@@ -63,7 +63,7 @@ namespace WinAutomation.Actions.Runtime
 				if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 				// If the count comparison fails, the job ends through End Job with code 0 and a
 				// message pointing to the readme.
-				if(Conditionals.If(_Variables["command"].GetProperty("Count"),new NumericVariant(0),relationalOperator:I_SMALLER,invokedThroughJumpStart:false))
+				if(Conditionals.If(_Variables["command"].GetProperty("Count"),new NumericVariant(0),relationalOperator:I_GREATER,invokedThroughJumpStart:false))
 				{
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					tries=0;

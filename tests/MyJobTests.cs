@@ -39,4 +39,18 @@ public class MyJobTests
 		Assert.StartsWith("No parameters were passed", result.ErrorMessage);
 		Assert.Equal("", printed);
 	}
+
+	[Theory]
+	[InlineData("1", "Shutdown computer: Shutdown1, force True|Send keystrokes: {Enter:5}, repeat 10|")]
+	[InlineData(" 2 ", "Shutdown computer: Shutdown2, force True|Send keystrokes: {Enter:5}, repeat 10|")]
+	[InlineData("3", "Shutdown computer: Shutdown3, force True|")]
+	[InlineData("abc", "")]
+	public void ArgumentSelectsShutdownOption(string argument, string expectedLines)
+	{
+		string printed;
+		RunResult result = Run(out printed, argument);
+		Assert.Equal(RunStatus.Completed, result.RunStatus);
+		Assert.Equal(0, CompiledJob.ExitCode);
+		Assert.Equal(expectedLines, printed.Replace(Environment.NewLine, "|"));
+	}
 }

@@ -38,6 +38,7 @@ namespace WinAutomation.Actions.Runtime.Conditionals
 			{
 				case CompiledJob.I_EQUAL: return comparison == 0;
 				case CompiledJob.I_SMALLER: return comparison < 0;
+				case CompiledJob.I_GREATER: return comparison > 0;
 				default: throw new ArgumentOutOfRangeException("relationalOperator");
 			}
 		}

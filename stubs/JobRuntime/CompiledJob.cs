@@ -16,6 +16,7 @@ namespace WinAutomation.Shared.Runtime
 	{
 		public const int I_EQUAL = 0;
 		public const int I_SMALLER = 1;
+		public const int I_GREATER = 2;
 
 		public static string WinAutomationProductVersion;
 		public static string RawDate1;
