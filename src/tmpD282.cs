@@ -441,6 +441,13 @@ namespace WinAutomation.Actions.Runtime
 
      private void Job_JobCompleted(WinAutomation.Shared.Runtime.RunResult runResult)
      {
+       // The job raises this on its own thread, at times while the form is still being shown, when
+       // InvokeRequired still reads false; the rest runs on the form's thread.
+       if (Thread.CurrentThread == _JobThread)
+       {
+         this.BeginInvoke(new Job_JobCompletedDelegate(Job_JobCompleted), runResult);
+         return;
+       }
        // The job's own exit code is used, but a failed run that reports 0 is changed to 1, so
        // callers always see a failure as nonzero.
        System.Environment.ExitCode = CompiledJob.ExitCode;

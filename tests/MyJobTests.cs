@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using WinAutomation.Actions.Runtime;
 using WinAutomation.Shared.Runtime;
 using Xunit;
@@ -52,5 +54,24 @@ public class MyJobTests
 		Assert.Equal(RunStatus.Completed, result.RunStatus);
 		Assert.Equal(0, CompiledJob.ExitCode);
 		Assert.Equal(expectedLines, printed.Replace(Environment.NewLine, "|"));
+	}
+
+	// Without an argument the job ends while the form is still being shown.
+	[Theory]
+	[InlineData("2", "Shutdown computer: Shutdown2, force True|Send keystrokes: {Enter:5}, repeat 10|")]
+	[InlineData("", "")]
+	public void ProgramEndsByItselfAfterTheJob(string argument, string expectedLines)
+	{
+		ProcessStartInfo start = new ProcessStartInfo("mono", "ShutdownJob.exe " + argument) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
+		using (Process program = Process.Start(start))
+		{
+			Task<string> printed = program.StandardOutput.ReadToEndAsync();
+			bool ended = program.WaitForExit(30000);
+			if (!ended)
+				program.Kill();
+			Assert.True(ended, "the program did not end by itself");
+			Assert.Equal(0, program.ExitCode);
+			Assert.Equal(expectedLines, printed.Result.Replace(Environment.NewLine, "|"));
+		}
 	}
 }
