@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
 using WinAutomation.Actions.Runtime;
 using WinAutomation.Shared.Runtime;
 using Xunit;
@@ -44,7 +43,7 @@ public class MyJobTests
 
 	[Theory]
 	[InlineData("1", "Shutdown computer: Shutdown1, force True|Send keystrokes: {Enter:5}, repeat 10|")]
-	[InlineData(" 2 ", "Shutdown computer: Shutdown2, force True|Send keystrokes: {Enter:5}, repeat 10|")]
+	[InlineData(" 02 ", "Shutdown computer: Shutdown2, force True|Send keystrokes: {Enter:5}, repeat 10|")]
 	[InlineData("3", "Shutdown computer: Shutdown3, force True|")]
 	[InlineData("abc", "")]
 	public void ArgumentSelectsShutdownOption(string argument, string expectedLines)
@@ -65,13 +64,12 @@ public class MyJobTests
 		ProcessStartInfo start = new ProcessStartInfo("mono", "ShutdownJob.exe " + argument) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
 		using (Process program = Process.Start(start))
 		{
-			Task<string> printed = program.StandardOutput.ReadToEndAsync();
 			bool ended = program.WaitForExit(30000);
 			if (!ended)
 				program.Kill();
 			Assert.True(ended, "the program did not end by itself");
 			Assert.Equal(0, program.ExitCode);
-			Assert.Equal(expectedLines, printed.Result.Replace(Environment.NewLine, "|"));
+			Assert.Equal(expectedLines, program.StandardOutput.ReadToEnd().Replace(Environment.NewLine, "|"));
 		}
 	}
 }
