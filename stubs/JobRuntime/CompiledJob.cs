@@ -118,10 +118,11 @@ namespace WinAutomation.Shared.Runtime
 			XElement root = new XElement("Variables", new XAttribute("encrypted", encrypt));
 			foreach (string name in names)
 			{
-				string value = variables[name].ToString();
+				Variant variable = variables[name];
+				string value = variable.ToString();
 				if (encrypt)
 					value = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
-				root.Add(new XElement("Variable", new XAttribute("name", name), new XAttribute("numeric", variables[name] is NumericVariant), value));
+				root.Add(new XElement("Variable", new XAttribute("name", name), new XAttribute("numeric", variable is NumericVariant), value));
 			}
 			CollectionInXml = root.ToString();
 		}
