@@ -32,7 +32,7 @@ namespace WinAutomation.Actions.Runtime
 		public override void Execute()
 		{
 			// The static Job must be set before any action runs.
-			ActionRuntimeBase.Job = (CompiledJob) this;
+			ActionRuntimeBase.Job = this;
 			InitializeVariables();
 			int tries = 0;
 			string nameOfFunctionUnderExecution = null;
