@@ -71,9 +71,8 @@ namespace WinAutomation.Actions.Runtime
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					// Only the first argument is used. It is trimmed, and then command is replaced
 					// by that single text value.
-					Variant input=_Variables["command"][new NumericVariant(0)];
 					Variant output=Variant.CreateVariant(_Variables["command"]);
-					TextActions.TrimText(input:input,output:ref output,eTrimOption:ETrimOptions.All);
+					TextActions.TrimText(input:_Variables["command"][new NumericVariant(0)],output:ref output,eTrimOption:ETrimOptions.All);
 					_Variables["command"]=output;
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					tries=0;
@@ -81,12 +80,11 @@ namespace WinAutomation.Actions.Runtime
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					try
 					{
-						Variant num=_Variables["command"];
 						Variant result=Variant.CreateVariant(_Variables["command"]);
 						// Only an ActionException with the ID checked below is rethrown. Any other
 						// conversion error is swallowed, and command keeps the trimmed text that
 						// Funcs then compares.
-						TextActions.ConvertTextToNumber(input:num,result:ref result);
+						TextActions.ConvertTextToNumber(input:_Variables["command"],result:ref result);
 						_Variables["command"]=result;
 					}
 					catch (ActionException actEx)
@@ -112,9 +110,7 @@ namespace WinAutomation.Actions.Runtime
 					tries=0;
 					OnEnteringStep(nameOfFunctionUnderExecution="Main", currentActionOfJobFunction=8, "End Job", false);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
-					Variant exitCode1=new NumericVariant(0);
-					Variant exitMessage2=new TextVariant("No parameters were passed, please send one, if you dont know waht to pass, look in the readme file");
-					Conditionals.EndJob(exitCode:exitCode1,exitMessage:exitMessage2,clearCache:true);
+					Conditionals.EndJob(exitCode:new NumericVariant(0),exitMessage:new TextVariant("No parameters were passed, please send one, if you dont know waht to pass, look in the readme file"),clearCache:true);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					tries=0;
 					OnEnteringStep(nameOfFunctionUnderExecution="Main", currentActionOfJobFunction=9, "End If", false);
@@ -154,18 +150,16 @@ namespace WinAutomation.Actions.Runtime
 					// The one-second wait gives prompts time to appear before Enter is sent.
 					OnEnteringStep(nameOfFunctionUnderExecution="Funcs", currentActionOfJobFunction=3, "Wait", true);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
-					Variant seconds=new NumericVariant(1);
-					WaitActions.Wait(seconds:seconds);
+					WaitActions.Wait(seconds:new NumericVariant(1));
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					tries=0;
 					OnEnteringStep(nameOfFunctionUnderExecution="Funcs", currentActionOfJobFunction=4, "Send Keys", false);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					try
 					{
-						Variant keystrokes=new TextVariant("{Enter:5}");
 						// The keys go to the foreground window, which is why this form never
 						// activates.
-						MouseAndKeyboardActions.SendKeystrokes(keystrokes:keystrokes,repeat:10);
+						MouseAndKeyboardActions.SendKeystrokes(keystrokes:new TextVariant("{Enter:5}"),repeat:10);
 					}
 					catch (ActionException actEx)
 					{
@@ -208,16 +202,14 @@ namespace WinAutomation.Actions.Runtime
 					tries=0;
 					OnEnteringStep(nameOfFunctionUnderExecution="Funcs", currentActionOfJobFunction=7, "Wait", true);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
-					Variant seconds1=new NumericVariant(1);
-					WaitActions.Wait(seconds:seconds1);
+					WaitActions.Wait(seconds:new NumericVariant(1));
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					tries=0;
 					OnEnteringStep(nameOfFunctionUnderExecution="Funcs", currentActionOfJobFunction=8, "Send Keys", false);
 					if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 					try
 					{
-						Variant keystrokes1=new TextVariant("{Enter:5}");
-						MouseAndKeyboardActions.SendKeystrokes(keystrokes:keystrokes1,repeat:10);
+						MouseAndKeyboardActions.SendKeystrokes(keystrokes:new TextVariant("{Enter:5}"),repeat:10);
 					}
 					catch (ActionException actEx)
 					{
