@@ -54,9 +54,9 @@ namespace WinAutomation.Actions.Runtime
 				// in Execute can report the step that failed.
 				OnEnteringStep(nameOfFunctionUnderExecution="Main", currentActionOfJobFunction=2, "Get Command Line Arguments", false);
 				if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
-				Variant getcommandline=Variant.CreateVariant(_Variables["command"]);
-				WinAutomationActions.GetCommandLineArguments(args:ref getcommandline);
-				_Variables["command"]=getcommandline;
+				Variant arguments=Variant.CreateVariant(_Variables["command"]);
+				WinAutomationActions.GetCommandLineArguments(args:ref arguments);
+				_Variables["command"]=arguments;
 				if (JobStopRequestReceived) throw new JobStoppedAbruptlyException();
 				tries=0;
 				OnEnteringStep(nameOfFunctionUnderExecution="Main", currentActionOfJobFunction=3, "If", false);
